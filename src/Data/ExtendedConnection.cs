@@ -1,0 +1,30 @@
+using System;
+using System.Data.Common;
+
+namespace VMSManagedDatabases.Data
+{
+    public class ExtendedConnection : IExtendedConnection
+    {
+        public ExtendedConnection(DbConnection connection)
+        {
+            Connection = connection;
+        }
+
+        public DbConnection Connection { get; }
+
+        #region Implementation of IDisposable
+
+        public virtual void Abort()
+        {
+        }
+
+        public bool IsAbortable => false;
+
+        public void Dispose()
+        {
+            Connection?.Dispose();
+        }
+
+        #endregion
+    }
+}

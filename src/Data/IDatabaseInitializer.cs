@@ -1,0 +1,8 @@
+namespace VMSManagedDatabases.Data
+{
+    public interface IDatabaseInitializer
+    {
+        void Clear();
+        void Create(IDbFactory df);
+    }
+}

@@ -1,0 +1,9 @@
+namespace VMSManagedDatabases.Data
+{
+    public enum LockMode
+    {
+        Read,
+        Write,
+        UpgradableRead
+    }
+}

@@ -1,0 +1,7 @@
+namespace VMSManagedDatabases.Data
+{
+    public abstract class RepositoryShared : LoggableObject
+    {
+
+    }
+}

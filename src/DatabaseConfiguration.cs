@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace VMSManagedDatabases
+{
+    public class DatabaseConfiguration
+    {
+        public string ConfigurationData { get; set; }
+        public bool IsEnabled { get; set; }
+        public string SystemId { get; set; }
+    }
+}

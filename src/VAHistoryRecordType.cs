@@ -1,0 +1,12 @@
+using System;
+
+namespace VMSManagedDatabases
+{
+    [Flags]
+    public enum VAHistoryRecordType
+    {
+        Empty = 0,
+        LPR = 1,
+        FR = 2
+    }
+}
