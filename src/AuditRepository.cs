@@ -9,7 +9,7 @@ using VMSManagedDatabases.Data;
 
 namespace VMSManagedDatabases
 {
-    public abstract class AuditRepository : RepositoryShared
+    public abstract class AuditRepository : RepositoryShared, IAuditRepository
     {
 
         public AuditRepository() : base()

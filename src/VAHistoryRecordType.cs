@@ -7,6 +7,9 @@ namespace VMSManagedDatabases
     {
         Empty = 0,
         LPR = 1,
-        FR = 2
+        FR = 2,
+        Clip = 4,
+        Object = 8,
+        Any = Clip | Object
     }
 }

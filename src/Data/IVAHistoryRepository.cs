@@ -9,7 +9,7 @@ namespace VMSManagedDatabases.Data
         long ReserveIdentifiers(DbConnection connection, DbTransaction txn, long amount);
 
         VAStoredChannelsResponse GetStoredChannels(DbConnection connection, DbTransaction transaction);
-        string GetSystemId(DbConnection connection, DbTransaction transaction);
+        string GetSystemId(DbConnection connection, DbTransaction transaction = null);
 
         int SetSystemId(DbConnection connection, DbTransaction transaction, string systemId);
 
