@@ -305,6 +305,7 @@ namespace VMSManagedDatabases {
                         // Removes tags that no RecordTags row points to.
                         sql = "DELETE FROM Tags WHERE NOT EXISTS(SELECT TagId FROM RecordTags WHERE RecordTags.TagId = Tags.Id)";
                         tags = connection.Execute(sql, null, txn);
+                        UpdateMaintenanceId(connection, txn);
                         txn.Commit();
                     }
                 }

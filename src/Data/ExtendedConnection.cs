@@ -18,7 +18,7 @@ namespace VMSManagedDatabases.Data
         {
         }
 
-        public bool IsAbortable => false;
+        public virtual bool IsAbortable => false;
 
         public void Dispose()
         {
