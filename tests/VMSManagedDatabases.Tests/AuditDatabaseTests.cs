@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -36,14 +35,6 @@ namespace VMSManagedDatabases.Tests
             var filter = new AuditRecordFilter();
             setup?.Invoke(filter);
             return _audit.GetRecords(filter, out _);
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (!condition() && stopwatch.Elapsed < TimeSpan.FromSeconds(20))
-                Thread.Sleep(100);
-            Assert.True(condition());
         }
 
         [Fact]
@@ -165,7 +156,7 @@ namespace VMSManagedDatabases.Tests
 
             Connect(maxDaysToKeep: 5);
 
-            WaitFor(() => Query().Count == 1);
+            TestDatabase.WaitFor(() => Query().Count == 1);
             Assert.Equal(2, Query().Single().Id);
         }
 
@@ -180,7 +171,8 @@ namespace VMSManagedDatabases.Tests
             Assert.Equal(3, Query().Count);
 
             Connect(maxRecordsToKeep: 2);
-            WaitFor(() => Query().Count <= 2);
+            TestDatabase.WaitFor(() => Query().Count <= 2);
+            Assert.True(Query().Count <= 2);
         }
 
         [Fact]

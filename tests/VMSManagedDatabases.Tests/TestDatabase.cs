@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Text.Json;
+using System.Threading;
 using Npgsql;
 
 namespace VMSManagedDatabases.Tests
@@ -42,6 +44,16 @@ namespace VMSManagedDatabases.Tests
                 connection.Open();
                 return (long)new NpgsqlCommand($"SELECT COUNT(*) FROM {table};", connection).ExecuteScalar();
             }
+        }
+
+        /// <summary>
+        /// Waits up to 20 s for the background work to bring the condition about
+        /// </summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!condition() && stopwatch.Elapsed < TimeSpan.FromSeconds(20))
+                Thread.Sleep(50);
         }
 
         public void Dispose()

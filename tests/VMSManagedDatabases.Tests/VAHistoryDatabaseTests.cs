@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -206,9 +205,7 @@ namespace VMSManagedDatabases.Tests
                     new NpgsqlCommand("LOCK TABLE Records IN ACCESS EXCLUSIVE MODE;", locker, transaction).ExecuteNonQuery();
 
                     var request = Task.Run(() => _history.GetRecords(7, new VAHistoryQueryFilter { RecordType = VAHistoryRecordType.Any }, out _));
-                    var stopwatch = Stopwatch.StartNew();
-                    while (_database.Count("pg_stat_activity WHERE wait_event_type = 'Lock' AND datname = current_database()") == 0 && stopwatch.Elapsed < TimeSpan.FromSeconds(20))
-                        Thread.Sleep(50);
+                    TestDatabase.WaitFor(() => _database.Count("pg_stat_activity WHERE wait_event_type = 'Lock' AND datname = current_database()") > 0);
 
                     Assert.False(_history.CancelGetRecordsRequest(8));
                     Assert.True(_history.CancelGetRecordsRequest(7));
@@ -263,9 +260,7 @@ namespace VMSManagedDatabases.Tests
 
             Connect(maxDaysToKeep: 5);
 
-            var stopwatch = Stopwatch.StartNew();
-            while (_database.Count("Tags") > 1 && stopwatch.Elapsed < TimeSpan.FromSeconds(20))
-                Thread.Sleep(100);
+            TestDatabase.WaitFor(() => _database.Count("Tags") == 1);
             Assert.Equal(new[] { "new" }, Values(new VAHistoryQueryFilter()));
             Assert.Equal(Camera, _history.GetStoredChannels().ChannelInfos.Single().ChannelGuid);
             Assert.Equal(1, _database.Count("Tags"));
@@ -283,9 +278,7 @@ namespace VMSManagedDatabases.Tests
             Assert.Equal(3, _database.Count("Records"));
 
             Connect(maxRecordsToKeep: 2);
-            var stopwatch = Stopwatch.StartNew();
-            while (_database.Count("Records") > 2 && stopwatch.Elapsed < TimeSpan.FromSeconds(20))
-                Thread.Sleep(100);
+            TestDatabase.WaitFor(() => _database.Count("Records") <= 2);
             Assert.True(_database.Count("Records") <= 2);
         }
     }
