@@ -95,7 +95,10 @@ namespace VMSManagedDatabases.Data
                     if (syncInfo2?.RefId == syncInfo.RefId)
                         log("GetDbSyncInfo - Succeeded");
                     else
+                    {
                         log("GetDbSyncInfo - Failed: wrong record returned");
+                        hadError = true;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -145,6 +148,7 @@ namespace VMSManagedDatabases.Data
                     else
                     {
                         log("GetAuditRecords - Failed: No records returned");
+                        hadError = true;
                     }
                 }
                 catch (Exception ex)

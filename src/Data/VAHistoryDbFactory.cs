@@ -162,7 +162,10 @@ namespace VMSManagedDatabases.Data
                 if ((list != null) && (list.Count == 1))
                     log("GetVAHistoryRecords - Succeeded");
                 else
+                {
                     log("GetVAHistoryRecords - Failed: No records returned");
+                    result = true;
+                }
             }
             catch (Exception e)
             {
