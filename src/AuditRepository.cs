@@ -75,8 +75,8 @@ namespace VMSManagedDatabases
         {
             Logger.Trace("");
 
-            var dbDetails = connection.Query<DbSyncInfo>( "SELECT * FROM DBSYNCINFO WHERE SystemId=@SystemId;", new DbSyncInfo() { SystemId = systemId }, transaction, commandType: System.Data.CommandType.Text ).FirstOrDefault();
-            return dbDetails;
+            var syncInfo = connection.Query<DbSyncInfo>( "SELECT * FROM DBSYNCINFO WHERE SystemId=@SystemId;", new DbSyncInfo() { SystemId = systemId }, transaction, commandType: System.Data.CommandType.Text ).FirstOrDefault();
+            return syncInfo;
         }
 
         public void UpdateDbSyncInfo(DbSyncInfo dbSyncInfo, DbConnection connection, DbTransaction transaction = null)

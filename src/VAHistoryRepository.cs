@@ -266,20 +266,20 @@ namespace VMSManagedDatabases {
                 // which stops a long cleanup between chunks.
                 session.CancellationToken.ThrowIfCancellationRequested();
                 done = true;
-                long del1 = 0, del2 = 0;
+                long deletedByDays = 0, deletedByCount = 0;
                 // A zero or negative maxDays or maxRecords disables that kind of cleanup; with
                 // both disabled the loop ends after one pass.
                 if (maxDays > 0) {
-                    done = CleanupDays(maxDays, session, out del1);
+                    done = CleanupDays(maxDays, session, out deletedByDays);
                 }
 
                 if (maxRecords > 0 && done) {
-                    done = CleanupRecords(maxRecords, session, out del2);
+                    done = CleanupRecords(maxRecords, session, out deletedByCount);
                 }
 
                 // Channels and tags are swept only after a round actually deleted records, and
                 // once per such round.
-                if (del1 > 0 || del2 > 0) {
+                if (deletedByDays > 0 || deletedByCount > 0) {
                     CleanupResources(session);
                 }
             } while (!done);
@@ -291,7 +291,7 @@ namespace VMSManagedDatabases {
         /// <param name="session"></param>
         private void CleanupResources(ISession session) {
             Stopwatch sw = Stopwatch.StartNew();
-            int chch = 0;
+            int channels = 0;
             int tags = 0;
             // Runs on a fresh connection under the factory write lock with the update isolation
             // level, so both deletes commit together or not at all.
@@ -301,7 +301,7 @@ namespace VMSManagedDatabases {
                     using (var txn = connection.BeginTransaction(session.Factory.GetUpdateIsolationLevel())) {
                         // Removes channels that no Records row references through ChannelId.
                         string sql = "DELETE FROM Channels WHERE NOT EXISTS (SELECT ChannelId FROM Records WHERE Channels.Id=Records.ChannelId)";
-                        chch = connection.Execute(sql, null, txn);
+                        channels = connection.Execute(sql, null, txn);
                         // Removes tags that no RecordTags row points to.
                         sql = "DELETE FROM Tags WHERE NOT EXISTS(SELECT TagId FROM RecordTags WHERE RecordTags.TagId = Tags.Id)";
                         tags = connection.Execute(sql, null, txn);
@@ -311,7 +311,7 @@ namespace VMSManagedDatabases {
                 }
             }
 
-            Logger.Debug($"Deleted {chch} channels, {tags} tags in {sw.ElapsedMilliseconds}ms");
+            Logger.Debug($"Deleted {channels} channels, {tags} tags in {sw.ElapsedMilliseconds}ms");
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace VMSManagedDatabases.Data
 
         int SetSystemId(DbConnection connection, DbTransaction transaction, string systemId);
 
-        void Cleanup(int configurationMaxDaysToKeep, long configurationMaxRecordsToKeep, ISession session);
+        void Cleanup(int maxDays, long maxRecords, ISession session);
 
         Dictionary<System.Guid, Tag> ProcessTags(DbConnection connection, DbTransaction transaction, Dictionary<System.Guid, Tag> tags);
         Dictionary<System.Tuple<System.Guid, int>, Channel> ProcessChannels(DbConnection connection, DbTransaction transaction, Dictionary<System.Tuple<System.Guid, int>, Channel> channels);

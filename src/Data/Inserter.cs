@@ -109,15 +109,15 @@ namespace VMSManagedDatabases.Data
 
         private int Insert(IList<T> items, IDbConnection connection, IDbTransaction transaction)
         {
-            int startIndex = items.Count;
+            int remaining = items.Count;
             //index defaults to maximum upload rows prepared command, or the maximum row number we can have regardless of parameter count
             int index = _commands.Count - 1;
             int rowsAffected = 0;
-            while (startIndex > 0)
+            while (remaining > 0)
             {
                 BulkCommand cmd = _commands[index];
                 int rows = cmd.Rows;
-                if (startIndex < rows)
+                if (remaining < rows)
                 {
                     //need to prepare command for fewer rows
                     index--;
@@ -126,13 +126,13 @@ namespace VMSManagedDatabases.Data
 
                 IDbCommand command = cmd.Command;
 
-                MapBulkParameters(command, ListRangeIterator(items, items.Count - startIndex, rows));
+                MapBulkParameters(command, ListRangeIterator(items, items.Count - remaining, rows));
                 command.Connection = connection;
                 command.Transaction = transaction;
 
                 cmd.Prepare(connection);
                 rowsAffected += command.ExecuteNonQuery();
-                startIndex -= rows;
+                remaining -= rows;
             }
 
             return rowsAffected;

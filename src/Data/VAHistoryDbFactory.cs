@@ -136,7 +136,7 @@ namespace VMSManagedDatabases.Data
         protected virtual bool TestTables(DbConnection connection, DbTransaction transaction,
             IVAHistoryRepository repository, Action<string> log)
         {
-            var result = false;
+            var hadError = false;
             try
             {
                 GetVAHistoryInserter().Insert(new[]
@@ -152,7 +152,7 @@ namespace VMSManagedDatabases.Data
             catch (Exception e)
             {
                 log($"InsertVAHistory - Failed: {e.HResult} {e.Message}");
-                result = true;
+                hadError = true;
             }
 
             try
@@ -164,16 +164,16 @@ namespace VMSManagedDatabases.Data
                 else
                 {
                     log("GetVAHistoryRecords - Failed: No records returned");
-                    result = true;
+                    hadError = true;
                 }
             }
             catch (Exception e)
             {
                 log($"GetVAHistoryRecords - Failed: {e.HResult} {e.Message}");
-                result = true;
+                hadError = true;
             }
 
-            return result;
+            return hadError;
         }
 
         protected abstract IDatabaseInitializer GetDatabaseInitializer(DbConnection connection);
