@@ -50,10 +50,7 @@ namespace VMSManagedDatabases
 
             var sql = GetSelectSql("*", "AUDITLOG", whereClause, orderByClause, limitClause );
 
-            var reader = connection.Query<ExternalAuditRecord>( sql, auditQueryFilter, transaction, commandType: CommandType.Text );
-            
-            var items = reader.ToList();
-            return items;
+            return connection.Query<ExternalAuditRecord>( sql, auditQueryFilter, transaction, commandType: CommandType.Text ).ToList();
         }
 
         public virtual int GetChunkSize()
@@ -67,16 +64,14 @@ namespace VMSManagedDatabases
 
             string sql = "SELECT * FROM DBDETAILS;";
 
-            var items = connection.Query<DbDetails>(sql, null, transaction, commandType: System.Data.CommandType.Text).ToList();
-            return items;
+            return connection.Query<DbDetails>(sql, null, transaction, commandType: System.Data.CommandType.Text).ToList();
         }
 
         public DbSyncInfo GetDbSyncInfo(string systemId, DbConnection connection, DbTransaction transaction = null)
         {
             Logger.Trace("");
 
-            var syncInfo = connection.Query<DbSyncInfo>( "SELECT * FROM DBSYNCINFO WHERE SystemId=@SystemId;", new DbSyncInfo() { SystemId = systemId }, transaction, commandType: System.Data.CommandType.Text ).FirstOrDefault();
-            return syncInfo;
+            return connection.Query<DbSyncInfo>( "SELECT * FROM DBSYNCINFO WHERE SystemId=@SystemId;", new DbSyncInfo() { SystemId = systemId }, transaction, commandType: System.Data.CommandType.Text ).FirstOrDefault();
         }
 
         public void UpdateDbSyncInfo(DbSyncInfo dbSyncInfo, DbConnection connection, DbTransaction transaction = null)
@@ -91,55 +86,47 @@ namespace VMSManagedDatabases
             var singleSqlConditions = new List<string>();
             if (auditQueryFilter.MinRefId > 0)
             {
-                var singleSqlCondition = "RefId>=@MinRefId";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add("RefId>=@MinRefId");
             }
 
             if (auditQueryFilter.Since > 0)
             {
-                var singleSqlCondition = "Time>=@Since";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add("Time>=@Since");
             }
 
             if (auditQueryFilter.Till > 0)
             {
-                var singleSqlCondition = "Time<@Till";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add("Time<@Till");
             }
 
             if (auditQueryFilter.Classes?.Count > 0)
             {
                 var values = string.Join(",", auditQueryFilter.Classes);
-                var singleSqlCondition = $"Class IN ({values})";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add($"Class IN ({values})");
             }
 
             if (auditQueryFilter.Subclasses?.Count > 0)
             {
                 var values = string.Join(",", auditQueryFilter.Subclasses);
-                var singleSqlCondition = $"Subclass IN ({values})";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add($"Subclass IN ({values})");
             }
 
             if (auditQueryFilter.Events?.Count > 0)
             {
                 var values = string.Join(",", auditQueryFilter.Events);
-                var singleSqlCondition = $"Event IN ({values})";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add($"Event IN ({values})");
             }
 
             if (auditQueryFilter.Servers?.Count > 0)
             {
                 var values = string.Join(",", auditQueryFilter.Servers);
-                var singleSqlCondition = $"ServerId IN ({values})";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add($"ServerId IN ({values})");
             }
 
             if (auditQueryFilter.Users?.Count > 0)
             {
                 var values = string.Join(",", auditQueryFilter.Users);
-                var singleSqlCondition = $"UserId IN ({values})";
-                singleSqlConditions.Add(singleSqlCondition);
+                singleSqlConditions.Add($"UserId IN ({values})");
             }
 
             if (auditQueryFilter.Resources?.Count > 0)
@@ -159,8 +146,7 @@ namespace VMSManagedDatabases
                 return null;
             }
 
-            var exportDataQuery = string.Join(" AND ", singleSqlConditions);
-            return exportDataQuery;
+            return string.Join(" AND ", singleSqlConditions);
         }
 
         protected virtual string GetLimitClause(int count)
@@ -249,8 +235,7 @@ namespace VMSManagedDatabases
             var cmd = GetSelectSql("MIN(Id) as MinId, MAX(Id) as MaxId", "AUDITLOG", null, null, null);
 
             MinMax minMax = connection.Query<MinMax>(cmd, null, transaction, commandType: System.Data.CommandType.Text).Single();
-            var count = minMax.MaxId - minMax.MinId + 1;
-            return count;
+            return minMax.MaxId - minMax.MinId + 1;
         }
 
         bool CleanupRecords(long maxRecords, ISession session)

@@ -403,8 +403,7 @@ namespace VMSManagedDatabases {
         /// ORDER BY Id LIMIT 10000.
         /// </summary>
         protected virtual string GetSelectSql(string what, string from, string where = null, string orderBy = null, string limit = null) {
-            string sql = $"SELECT {what} FROM {from} {where} {orderBy} {limit}";
-            return sql;
+            return $"SELECT {what} FROM {from} {where} {orderBy} {limit}";
         }
 
         protected virtual string GetLimitClause(int count) {

@@ -76,7 +76,7 @@ namespace VMSManagedDatabases.Data
                     parameters.Add(parameter);
                 }
 
-                rowParams.Add(string.Join(",", parameters.Select(x => x.ParameterName)) ?? "");
+                rowParams.Add(string.Join(",", parameters.Select(x => x.ParameterName)));
             }
 
             string valuesClause = string.Join(",", rowParams.Select(s => "(" + s + ")"));
@@ -92,8 +92,7 @@ namespace VMSManagedDatabases.Data
             while (true)
             {
                 System.Data.Common.DbCommand cmd = factory.CreateCommand();
-                int rows;
-                ConfigureBulkCommand(cmd, dbTableInfo, databaseOptions, maxRows, out rows);
+                ConfigureBulkCommand(cmd, dbTableInfo, databaseOptions, maxRows, out int rows);
                 BulkCommand bulkCommand = new BulkCommand(cmd, rows);
                 cmds.Insert(0, bulkCommand);
                 if (rows == 1)

@@ -124,8 +124,7 @@ namespace VMSManagedDatabases.Data
 
             using (var transaction = connection.BeginTransaction())
             {
-                var thisOne = TestTables(connection, transaction, repository, log);
-                if (thisOne) hadError = true;
+                if (TestTables(connection, transaction, repository, log)) hadError = true;
             }
 
             result.IsValid = !hadError;
